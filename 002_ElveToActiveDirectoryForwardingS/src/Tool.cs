@@ -269,9 +269,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
                 printer.Write(distinguishedName);
 
                 string category = sres.GetProperty("objectCategory");
-                // Compared against the plain value "group"; the result is not normalised, so a
-                // full category path also triggers this warning.
-                if (category != "group")
+                if (string.IsNullOrEmpty(category))
                 {
                     printer.Write("Warnings:")
                            .Indent()
@@ -529,9 +527,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
             }
 
             List<string> actualGroupMemberships = entry.Path.Groups(recursive: true);
-            // Aggregate throws on an empty sequence, so a user with no groups makes this line
-            // fail.
-            userDiag.Infos.Add($"Found groups for user: {actualGroupMemberships.Aggregate((a, b) => a + ", " + b)}");
+            userDiag.Infos.Add($"Found groups for user: {string.Join(", ", actualGroupMemberships)}");
 
             if (sync.Users != null)
             {
@@ -637,10 +633,11 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
                     else
                     {
                         ConsoleColor defaultColor = Console.ForegroundColor;
-                        // The reported position is 1-based, so LinePosition - 1 characters precede
-                        // the offending one; a position of 0 or past the line end makes Substring
-                        // throw.
-                        string before = lines[i].Substring(0, ex.LinePosition - 1);
+                        // LinePosition counts the characters before the offending one, except when
+                        // a value was read before it failed: then it points just past that value.
+                        // A position past the line end makes Substring throw.
+                        bool afterValue = ex.LinePosition > 0 && !char.IsWhiteSpace(lines[i][ex.LinePosition - 1]) && !":,[{".Contains(lines[i][ex.LinePosition - 1]);
+                        string before = lines[i].Substring(0, afterValue ? ex.LinePosition - 1 : ex.LinePosition);
                         string invalidCharacter = lines[i].Substring(before.Length, 1);
                         string after = lines[i].Substring(before.Length + invalidCharacter.Length);
 
