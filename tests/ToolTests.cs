@@ -111,7 +111,7 @@ namespace ElveTo.Tests
             var answers = installation.Tool(string.Join("\n", commands) + "\n").Split("\n>").Skip(1).ToArray();
 
             Assert.Contains("Found object using strategy FindUserBySearch", answers[0]);
-            Assert.Contains("Found groups for user: CN=ElveTo Users,OU=ElveTo,DC=elveto,DC=test, CN=ElveTo Admins", answers[0]);
+            Assert.Matches("Found groups for user: (CN=ElveTo (Users|Admins),OU=ElveTo,DC=elveto,DC=test(, )?){2}\n", answers[0]);
             Assert.Contains("Granted from \"ElveTo Admins\":\n  ROLE_MEETING_ADMIN", answers[0]);
             Assert.DoesNotContain("Users.Groups section", answers[0]);
             Assert.Contains("User was not in any of the groups in the Users.Groups section", answers[1]);
