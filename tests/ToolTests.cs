@@ -106,6 +106,8 @@ namespace ElveTo.Tests
                 $"user -ObjectId {GuidOf("Carol Carlsen")}",
                 $"user -ObjectId {GuidOf("Alice Anders")} -Sync 5",
                 "user -ObjectId 11111111-2222-3333-4444-555555555555",
+                $"user -ObjectId {GuidOf("ElveTo Staff")}",
+                $"user -ObjectId {GuidOf("Gina Gran")}",
                 "exit"
             };
             var answers = installation.Tool(string.Join("\n", commands) + "\n").Split("\n>").Skip(1).ToArray();
@@ -114,12 +116,17 @@ namespace ElveTo.Tests
             Assert.Matches("Found groups for user: (CN=ElveTo (Users|Admins),OU=ElveTo,DC=elveto,DC=test(, )?){2}\n", answers[0]);
             Assert.Contains("Granted from \"ElveTo Admins\":\n  ROLE_MEETING_ADMIN", answers[0]);
             Assert.DoesNotContain("Users.Groups section", answers[0]);
+            Assert.DoesNotContain("Invalid value", answers[0]);
             Assert.Contains("User was not in any of the groups in the Users.Groups section", answers[1]);
             Assert.Contains("Not granted due to missing membership from \"ElveTo Admins\"", answers[1]);
             Assert.Contains("The only address in \"proxyaddresses\", smtp:frank@elveto.test, does not start with \"SMTP:\"", answers[2]);
             Assert.Contains("Property [givenname] must have a value.", answers[3]);
             Assert.Contains("Invalid syncId 5, please specify an id between 0 and 0.", answers[4]);
             Assert.Contains("Base-DN '<GUID=11111111-2222-3333-4444-555555555555>' not found", answers[5]);
+            Assert.Contains("Invalid value [top, group] for property [objectClass] must contain [user].", answers[6]);
+            Assert.Contains("for property [objectCategory] must contain [CN=Person].", answers[6]);
+            Assert.Contains("None of the addresses in \"proxyaddresses\" start with capital \"SMTP:\"", answers[7]);
+            Assert.Contains("Addresses:\n  smtp:gina@elveto.test\n  X500:/o=ElveTo/cn=gina", answers[7]);
         }
     }
 }

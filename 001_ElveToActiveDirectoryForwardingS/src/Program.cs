@@ -277,6 +277,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService
                                     }
                                 }
                             }
+                            userResults.ForEach(userResult => userResult.Dispose());
                         }
                     }
                 }
@@ -312,7 +313,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService
 
                         using (var results = searcher.FindAll())
                         {
-                            var taggedUserGuids = results.OfType<SearchResult>().Select(result => result.GetDirectoryEntry().Guid.ToString()).ToList();
+                            var taggedUserGuids = results.OfType<SearchResult>().Select(result => { using (var entry = result.GetDirectoryEntry()) return entry.Guid.ToString(); }).ToList();
                             if (!taggedUserGuids.Any())
                                 Logger.Warn("No users found in group {0} ({1}) for tag of sync {2}", taggedGroup, taggedGroupName, sync.Id);
 
@@ -468,6 +469,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService
                                     }
                                 }
                             }
+                            hostResults.ForEach(hostResult => hostResult.Dispose());
                         }
                     }
                 }
@@ -501,7 +503,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService
 
                         using (var results = searcher.FindAll())
                         {
-                            var taggedUserGuids = results.OfType<SearchResult>().Select(result => result.GetDirectoryEntry().Guid.ToString()).ToList();
+                            var taggedUserGuids = results.OfType<SearchResult>().Select(result => { using (var entry = result.GetDirectoryEntry()) return entry.Guid.ToString(); }).ToList();
                             if (!taggedUserGuids.Any())
                                 Logger.Warn("No hosts found in group {0} ({1}) for tag of sync {2}", taggedGroup, taggedGroupName, sync.Id);
 
@@ -613,14 +615,14 @@ namespace ElveTo.ActiveDirectory.ForwardingService
             request.Method = "POST";
             request.Timeout = (int) _requestTimeout.TotalMilliseconds;
 
-            using (var streamWriter = new StreamWriter(request.GetRequestStream()))
-            {
-                streamWriter.Write(serializedData);
-                streamWriter.Flush();
-            }
-
             try
             {
+                using (var streamWriter = new StreamWriter(request.GetRequestStream()))
+                {
+                    streamWriter.Write(serializedData);
+                    streamWriter.Flush();
+                }
+
                 using (var response = request.GetResponse())
                 {
                     var httpResponse = response as HttpWebResponse;

@@ -27,6 +27,8 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
             {
                 Console.Write("\n>");
                 input = Console.ReadLine();
+                if (input == null)
+                    break;
                 // The loop stops after "exit" has been processed as a command, so "exit" is also
                 // passed to the parser once.
                 string[] arguments = Args.Convert(input);

@@ -253,7 +253,12 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
             // literally instead of changing the filter.
             string query = $"(&(|(objectCategory=group)(objectClass=group))(cn={EscapeLdapFilterValue(args.Name)}))";
 
-            // Sync is not range-checked here, unlike in User, so an out-of-range index throws.
+            if (args.Sync < 0 || args.Sync >= config.Syncs.Count)
+            {
+                printer.Write($"Invalid syncId {args.Sync}, please specify an id between 0 and {config.Syncs.Count - 1}.", ConsoleColor.Red);
+                return;
+            }
+
             using (DirectoryEntry searchRoot = config.Syncs[args.Sync].SearchRoot)
             using (DirectorySearcher search = new DirectorySearcher(searchRoot, query, new[] { "distinguishedName", "objectCategory" }))
             {
@@ -264,7 +269,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
                     return;
                 }
 
-                DirectoryEntry sres = result.GetDirectoryEntry();
+                using DirectoryEntry sres = result.GetDirectoryEntry();
                 string distinguishedName = sres.GetProperty("distinguishedName");
                 printer.Write(distinguishedName);
 
@@ -466,26 +471,25 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
             {
                 object rawPropertyValue = entry.GetRawProperty(restraint.Key);
                 // Multi-valued properties are checked element by element. The loop breaks at the
-                // first value that differs, so an error is added only when every value equals the
-                // restraint. Strings are not enumerable here, because a string value would also
-                // match IEnumerable.
-                if (rawPropertyValue is IEnumerable rawPropertyEnumerable)
+                // first value that equals the restraint, so an error is added only when no value
+                // does. A single string is checked as one value below.
+                if (rawPropertyValue is IEnumerable rawPropertyEnumerable && !(rawPropertyValue is string))
                 {
-                    bool foundNonConformingValue = false;
+                    bool foundConformingValue = false;
                     List<string> values = new List<string>();
                     foreach (object value in rawPropertyEnumerable)
                     {
                         values.Add(value.ToString());
-                        if (value.ToString() != restraint.Value)
+                        if (value.ToString() == restraint.Value)
                         {
-                            foundNonConformingValue = true;
+                            foundConformingValue = true;
                             break;
                         }
                     }
-                    if (!foundNonConformingValue)
+                    if (!foundConformingValue)
                     {
-                        // values holds at least one entry here, because an empty enumeration
-                        // leaves the flag false, but Aggregate throws when the property is empty.
+                        // values holds every value here; a property with several values is never
+                        // empty.
                         userDiag.Errors.Add($"Invalid value [{values.Aggregate((a,b)=>$"{a}, {b}")}] for property [{restraint.Key}] must contain [{restraint.Value}].");
                     }
                 }
@@ -500,7 +504,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
                         userDiag.Errors.Add($"Invalid value [{rawPropertyValue}] for property [{restraint.Key}] must contain [CN={restraint.Value}].");
                     }
                 }
-                else if (rawPropertyValue.ToString() != restraint.Value)
+                else if (restraint.Value != "*" && rawPropertyValue.ToString() != restraint.Value)
                 {
                     userDiag.Errors.Add($"Invalid value [{rawPropertyValue}] for property [{restraint.Key}] must be [{restraint.Value}].");
                 }
@@ -512,7 +516,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
                 // decides which explanation is given.
                 switch (entry.Properties["proxyaddresses"].Value)
                 {
-                    case string[] arr:
+                    case object[] arr:
                         userDiag.Errors.Add("None of the addresses in \"proxyaddresses\" start with capital \"SMTP:\" marking a primary address. Non-primary addresses have lower-case \"smtp\" or other formats.");
                         userDiag.Errors.Add("Addresses:\n  " + arr.Aggregate((a,b)=>a + "\n  " + b));
                         break;

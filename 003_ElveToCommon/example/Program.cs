@@ -31,7 +31,7 @@ namespace ElveTo.Common.Example
                 {
                     Console.WriteLine("GetEmailAddress: " + entry.GetEmailAddress());
                     Console.WriteLine("GetProperty(displayName): " + entry.GetProperty("displayName"));
-                    Console.WriteLine("GetRawProperty(proxyAddresses): " + string.Join(",", entry.GetRawProperty("proxyAddresses") as string[] ?? new[] { entry.GetProperty("proxyAddresses") }));
+                    Console.WriteLine("GetRawProperty(proxyAddresses): " + string.Join(",", entry.GetRawProperty("proxyAddresses") as object[] ?? new[] { entry.GetProperty("proxyAddresses") }));
                     Console.WriteLine("HasRemoteMailbox: " + entry.HasRemoteMailbox());
                 }
             }

@@ -73,7 +73,7 @@ namespace ElveTo.Common
 			static string[] GetProxyAddresses(object propertyValue) => propertyValue switch
 			{
 				string address => new[] { address },
-				string[] addresses => addresses,
+				object[] addresses => addresses.Cast<string>().ToArray(),
 				_ => new string[0]
 			};
 

@@ -29,7 +29,7 @@ namespace ElveTo.ActiveDirectory.ForwardingService.Common
                 using (var searcher = new DirectorySearcher(GetDomainRoot(entry), filter, new[] { "distinguishedName" }))
                 using (var results = searcher.FindAll())
                 {
-                    return results.OfType<SearchResult>().Select(result => result.GetDirectoryEntry().GetProperty("distinguishedName")).ToList();
+                    return results.OfType<SearchResult>().Select(result => { using (var group = result.GetDirectoryEntry()) return group.GetProperty("distinguishedName"); }).ToList();
                 }
             }
         }

@@ -17,7 +17,8 @@ namespace ElveTo.ActiveDirectory.ForwardingService.Common
             var filter = "(&(|(objectCategory=group)(objectClass=group))(cn=" + ADUtils.EscapeLdapFilterValue(commonName) + "))";
             using (var searcher = new DirectorySearcher(ADUtils.GetDomainRoot(entry), filter, new[] { "distinguishedName" }))
             {
-                distinguishedName = searcher.FindOne()?.GetDirectoryEntry().GetProperty("distinguishedName");
+                using (var group = searcher.FindOne()?.GetDirectoryEntry())
+                    distinguishedName = group?.GetProperty("distinguishedName");
             }
 
             return distinguishedName != null;

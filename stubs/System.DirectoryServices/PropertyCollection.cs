@@ -26,7 +26,7 @@ namespace System.DirectoryServices
             _values = values;
         }
 
-        /// <summary>Null without values, the value itself for one, an array (string[] for strings) for several.</summary>
+        /// <summary>Null without values, the value itself for one, an object[] (never a string[], as in ADSI) for several.</summary>
         public object Value
         {
             get
@@ -35,7 +35,7 @@ namespace System.DirectoryServices
                     return null;
                 if (_values.Length == 1)
                     return _values[0];
-                return _values.All(value => value is string) ? _values.Cast<string>().ToArray() : _values;
+                return _values.ToArray<object>();
             }
         }
     }
