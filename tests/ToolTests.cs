@@ -41,7 +41,7 @@ namespace ElveTo.Tests
             var validation = installation.Tool("", "config", "validate");
             Assert.Equal(2, validation.Split("No issues were found.").Length - 1);
 
-            installation.WriteConfig(File.ReadAllText(Path.Combine(Installation.Root, "001_ElveToActiveDirectoryForwardingS", "config.json")));
+            installation.WriteConfig(File.ReadAllText(Path.Combine(Installation.Root, "ElveTo.ActiveDirectory.ForwardingService", "config.json")));
             Assert.Contains("Configuration file is un-configured.", installation.Tool("", "config", "validate"));
         }
 
