@@ -269,11 +269,11 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
                     return;
                 }
 
-                using DirectoryEntry sres = result.GetDirectoryEntry();
-                string distinguishedName = sres.GetProperty("distinguishedName");
+                using DirectoryEntry groupEntry = result.GetDirectoryEntry();
+                string distinguishedName = groupEntry.GetProperty("distinguishedName");
                 printer.Write(distinguishedName);
 
-                string category = sres.GetProperty("objectCategory");
+                string category = groupEntry.GetProperty("objectCategory");
                 if (string.IsNullOrEmpty(category))
                 {
                     printer.Write("Warnings:")
@@ -580,9 +580,9 @@ namespace ElveTo.ActiveDirectory.ForwardingService.DiagnosticsTool
             {
                 userDiag.Errors.Add($"User was not in any of the groups in the {searchName}.Groups section of the config config, so they will not become a {searchName} in the system.");
                 userDiag.Errors.Add("Groups checked:");
-                foreach(string client in validatedSearchesWithoutMatch)
+                foreach(string searchGroup in validatedSearchesWithoutMatch)
                 {
-                    userDiag.Errors.Add("  " + client);
+                    userDiag.Errors.Add("  " + searchGroup);
                 }
             }
             else
