@@ -20,10 +20,7 @@ namespace ElveTo.Common
 				return primarySmtp;
 			}
 
-			string result;
-			result = entry.GetProperty("mail") ?? "";
-
-			return result;
+			return entry.GetProperty("mail") ?? "";
 		}
 
 		public static string GetProperty(this DirectoryEntry entry, string name)
